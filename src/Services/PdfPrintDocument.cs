@@ -138,7 +138,7 @@ public sealed class PdfiumDocument : IDisposable
 /// Prints every PDF page as one printed page. It does not own the PdfiumDocument; the caller
 /// disposes it.
 /// </summary>
-public sealed class PdfPrintDocument : PrintDocument
+public class PdfPrintDocument : PrintDocument
 {
     private readonly PdfiumDocument _pdf;
     private readonly PageSettings _pageSettings;
