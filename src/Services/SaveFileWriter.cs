@@ -25,9 +25,7 @@ public static class SaveFileWriter
             throw new SaveFileException("Invalid file name: " + fileName);
 
         string fullFolder = Path.GetFullPath(folder);
-        string path = Path.GetFullPath(Path.Combine(fullFolder, fileName));
-        if (Path.GetDirectoryName(path) != Path.TrimEndingDirectorySeparator(fullFolder))
-            throw new SaveFileException("Invalid file name: " + fileName);
+        string path = Path.Combine(fullFolder, fileName);
 
         Directory.CreateDirectory(fullFolder);
         await using FileStream target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize: 4096, useAsync: true);
