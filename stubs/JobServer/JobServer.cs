@@ -1,7 +1,8 @@
 // Stand-in for the print server, which is not on these machines. It answers the executor's
 // POST /api/Print/DownloadPrintJob from a folder of jobs: for job ID, the file ID.json holds the
 // job's response headers and, under "Content", the name of its content file in the same folder.
-// Start: dotnet run --project stubs/JobServer -- --port 5080 --token TOKEN --jobs stubs/jobs
+// Start: dotnet run --project stubs/JobServer -- --port 5080 --token TOKEN --jobs "$PWD/stubs/jobs"
+// (--jobs absolute: dotnet run starts it in its own project folder)
 using System.Text.Json;
 
 namespace Talrenia.Printing.JobServer;
