@@ -50,7 +50,7 @@ public class ImagePrintProcessor(ILogger<ImagePrintProcessor> logger) : PrintPro
                 {
                     // Swaps the extension for .json, e.g. "p/1.png" becomes "p/1.json". The match
                     // is exact and case-sensitive.
-                    var pageInfoName = img.FullName.Replace(Path.GetExtension(img.FullName), ".json");
+                    var pageInfoName = Path.ChangeExtension(img.FullName, ".json");
                     var pageInfoReport = pageInfos.FirstOrDefault(a => a.FullName == pageInfoName);
 
                     // Streams opened so far are disposed before returning, because no print
