@@ -3,7 +3,7 @@ namespace Talrenia.Printing.DTO;
 /// <summary>
 /// Layout of one page image, read from the .json file beside the image in an ImageZip job.
 /// </summary>
-public class PageInfo
+public record PageInfo
 {
     public bool Landscape { get; set; }
 

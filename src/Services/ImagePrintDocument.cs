@@ -8,8 +8,8 @@ namespace Talrenia.Printing.Executor.Services;
 public class ImagePage(Stream stream, PageInfo pageInfo)
 {
     /// <summary>
-    /// PageInfo is shared by every frame of one image. RenderAllServerReportPages sets its bitmap
-    /// size on that shared object.
+    /// RenderAllServerReportPages gives each frame its own copy of the image's PageInfo, holding
+    /// that frame's bitmap size.
     /// </summary>
     public Stream Stream { get; private set; } = stream;
     public PageInfo PageInfo { get; private set; } = pageInfo;
@@ -27,7 +27,16 @@ public class ImagePrintDocument : PrintDocument
     public ImagePrintDocument(IEnumerable<ImagePage> images, PrinterSettings printerSettings, PaperSource paperSource)
         : this(printerSettings, paperSource)
     {
-        RenderAllServerReportPages(images);
+        try
+        {
+            RenderAllServerReportPages(images);
+        }
+        catch
+        {
+            // No caller gets the document to dispose, so the temp streams made so far close here.
+            Dispose();
+            throw;
+        }
     }
     private ImagePrintDocument(PrinterSettings printerSettings, PaperSource paperSource)
     {
@@ -112,11 +121,9 @@ public class ImagePrintDocument : PrintDocument
                 // Each frame gets its own temp file because Image.FromStream in OnPrintPage needs
                 // a separate stream.
                 var stream = new FileStream(Path.GetTempFileName(), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, bufferSize: 4096, FileOptions.DeleteOnClose);
+                // Added before the save, so that Dispose also closes this stream if the save throws.
+                _pages.Add(new ImagePage(stream, imagePage.PageInfo with { BitmapWidth = bitmap.Width, BitmapHeight = bitmap.Height }));
                 bitmap.Save(stream, ImageFormat.Png);
-                // Overwritten on every frame, so the value left is the size of the last frame.
-                imagePage.PageInfo.BitmapWidth = bitmap.Width;
-                imagePage.PageInfo.BitmapHeight = bitmap.Height;
-                _pages.Add(new ImagePage(stream, imagePage.PageInfo));
             }
         }
     }
