@@ -63,9 +63,7 @@ public class Program
                 // created.
                 using var serviceProvider = services.BuildServiceProvider();
                 var executor = serviceProvider.GetRequiredService<PrintJobService>();
-                var exitCode = await executor.ExecuteAsync();
-
-                context.ExitCode = exitCode;
+                context.ExitCode = await executor.ExecuteAsync();
             }
             catch (Exception ex)
             {

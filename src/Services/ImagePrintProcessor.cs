@@ -74,8 +74,7 @@ public class ImagePrintProcessor(ILogger<ImagePrintProcessor> logger) : PrintPro
 
                         // The entry stream stays open after this block; ImagePrintDocument reads
                         // it when it is constructed.
-                        var page = new ImagePage(img.Open(), pageInfo);
-                        imageStreams.Add(page);
+                        imageStreams.Add(new ImagePage(img.Open(), pageInfo));
                     }
                 }
                 // The document copies every frame to its own temp file at construction, so the zip

@@ -42,15 +42,13 @@ public class PrintJobService
     /// </summary>
     public PrintProcessor? GetProcessor(string documentType)
     {
-        PrintProcessor? processor = documentType switch
+        return documentType switch
         {
             "ImageZip" => _imagePrintProcessor,
             "SaveFile" => _saveFileProcessor,
             "PDF" => _pdfPrintProcessor,
             _ => null
         };
-
-        return processor;
     }
 
 
