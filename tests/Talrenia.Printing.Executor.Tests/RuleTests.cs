@@ -109,6 +109,7 @@ public class RuleTests
 
         PrintJobResult result = await new PdfPrintProcessor(NullLogger<PdfPrintProcessor>.Instance)
             .ProcessPrintJobAsync(new PrintJobRequest { IDPrintQueue = "7", PrinterName = "FilePrinter" }, path);
+        File.Delete(path);
 
         Assert.False(result.Success);
         Assert.StartsWith("Error printing: PDFium could not open the PDF", result.Message);
